@@ -85,5 +85,20 @@ namespace DRABERIO.Deadless.Tests
             pawn.health.AddHediff(injury);
             return injury;
         }
+
+        protected sealed class Interceptor : IUKFSDeadlessInterceptor
+        {
+            private readonly Func<DRABERIODeadlessContext, DRABERIODeadlessDecision, DRABERIODeadlessDecision> evaluate;
+
+            public Interceptor(int priority, Func<DRABERIODeadlessContext, DRABERIODeadlessDecision, DRABERIODeadlessDecision> evaluate)
+            {
+                Priority = priority;
+                this.evaluate = evaluate;
+            }
+
+            public int Priority { get; }
+
+            public DRABERIODeadlessDecision Evaluate(DRABERIODeadlessContext context, DRABERIODeadlessDecision current) => evaluate(context, current);
+        }
     }
 }

@@ -69,7 +69,7 @@ namespace DRABERIO.Deadless.Tests
         [Fact]
         public void InterceptorCanLetTheDeathThrough()
         {
-            var interceptor = new TestInterceptor(0, (context, current) => DRABERIODeadlessDecision.ForcePass("test"));
+            var interceptor = new Interceptor(0, (context, current) => DRABERIODeadlessDecision.ForcePass("test"));
             Pawn pawn = Registered(Standard);
             Assert.True(DRABERIODeadlessApi.RegisterInterceptor(interceptor));
             Assert.False(DRABERIODeadlessApi.RegisterInterceptor(interceptor));
@@ -157,19 +157,5 @@ namespace DRABERIO.Deadless.Tests
             Assert.Equal(new[] { "carrierCacheTicks must be >= 0." }, new DRABERIODeadlessConfigDef { defName = "x", carrierCacheTicks = -1 }.ConfigErrors());
         }
 
-        private sealed class TestInterceptor : IUKFSDeadlessInterceptor
-        {
-            private readonly Func<DRABERIODeadlessContext, DRABERIODeadlessDecision, DRABERIODeadlessDecision> evaluate;
-
-            public TestInterceptor(int priority, Func<DRABERIODeadlessContext, DRABERIODeadlessDecision, DRABERIODeadlessDecision> evaluate)
-            {
-                Priority = priority;
-                this.evaluate = evaluate;
-            }
-
-            public int Priority { get; }
-
-            public DRABERIODeadlessDecision Evaluate(DRABERIODeadlessContext context, DRABERIODeadlessDecision current) => evaluate(context, current);
-        }
     }
 }

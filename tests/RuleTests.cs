@@ -324,19 +324,5 @@ namespace DRABERIO.Deadless.Tests
             Assert.Single(Output.ToString().Split('\n'), line => line.Contains("intercepted"));
         }
 
-        private sealed class Interceptor : IUKFSDeadlessInterceptor
-        {
-            private readonly System.Func<DRABERIODeadlessContext, DRABERIODeadlessDecision, DRABERIODeadlessDecision> evaluate;
-
-            public Interceptor(int priority, System.Func<DRABERIODeadlessContext, DRABERIODeadlessDecision, DRABERIODeadlessDecision> evaluate)
-            {
-                Priority = priority;
-                this.evaluate = evaluate;
-            }
-
-            public int Priority { get; }
-
-            public DRABERIODeadlessDecision Evaluate(DRABERIODeadlessContext context, DRABERIODeadlessDecision current) => evaluate(context, current);
-        }
     }
 }
