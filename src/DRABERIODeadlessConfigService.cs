@@ -296,7 +296,7 @@ namespace DRABERIO.Deadless
         /// <summary>
         /// Serves profile matching from the cache while an entry is at most carrierCacheTicks old,
         /// and caches misses as well as hits. For example, with 120 ticks an entry written at tick
-        /// 1000 is reused through tick 1120 and recomputed at tick 1121.
+        /// 1000 is reused through tick 1120 and recomputed at tick 1121 or at any tick before 1000.
         /// </summary>
         private static bool TryResolveCarrierPlan(
             Pawn pawn,
@@ -308,7 +308,7 @@ namespace DRABERIO.Deadless
             int maxAge = Math.Max(0, Config.carrierCacheTicks);
             int id = pawn.thingIDNumber;
             if (maxAge > 0 && CarrierCacheByPawn.TryGetValue(id, out CarrierCacheEntry cached)
-                && tick - cached.Tick <= maxAge)
+                && tick >= cached.Tick && tick - cached.Tick <= maxAge)
             {
                 plan = cached.Plan;
                 return cached.Matched;

@@ -70,7 +70,8 @@ namespace DRABERIO.Deadless
             // result other than the Intercept kind lets the game call proceed.
             DRABERIODeadlessDecision decision = DRABERIODeadlessInterceptorRegistry.Apply(context, DRABERIODeadlessDecision.Intercept("profile"));
             bool intercept = decision.Kind == DRABERIODeadlessDecisionKind.Intercept;
-            if (intercept)
+            // Despawns are logged by ShouldInterceptDespawn once its own checks have passed.
+            if (intercept && entryPoint != DRABERIODeadlessEntryPoint.PawnDespawn)
             {
                 LogIntercept(pawn, entryPoint, plan, source);
             }
@@ -99,6 +100,7 @@ namespace DRABERIO.Deadless
                 return false;
             }
 
+            LogIntercept(pawn, DRABERIODeadlessEntryPoint.PawnDespawn, plan, source);
             return true;
         }
 
@@ -187,7 +189,7 @@ namespace DRABERIO.Deadless
             int id = pawn.thingIDNumber;
             // Example: if the last message was at tick 1000 and it is now 1100, 100 < 120, so
             // nothing is logged. At 1120 it logs and stores 1120.
-            if (LastLogTickByPawn.TryGetValue(id, out int lastTick) && tick - lastTick < LogIntervalTicks)
+            if (LastLogTickByPawn.TryGetValue(id, out int lastTick) && tick >= lastTick && tick - lastTick < LogIntervalTicks)
             {
                 return;
             }

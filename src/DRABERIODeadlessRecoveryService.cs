@@ -1,8 +1,8 @@
 /*
  * Brings an intercepted pawn back to a living state. Stabilize is the single entry point and runs
  * under a per-thread reentrancy flag. It resurrects a dead pawn when allowed, removes configured
- * hediffs, heals injuries by the profile's rules, then rewrites the private health state to Mobile
- * or Down. The dispatcher reads the flag, so game calls triggered by the recovery itself are not
+ * hediffs, heals injuries by the profile's rules, then rewrites a living pawn's private health
+ * state to Mobile or Down. The dispatcher reads the flag, so game calls triggered by the recovery itself are not
  * intercepted again.
  */
 using System;
@@ -64,7 +64,7 @@ namespace DRABERIO.Deadless
                 changed |= RemoveConfiguredHediffs(pawn, profile);
                 changed |= HealInjuries(pawn, plan);
 
-                if (profile?.correctHealthState != false)
+                if (profile?.correctHealthState != false && !pawn.Dead)
                 {
                     changed |= CorrectHealthState(pawn);
                 }

@@ -173,6 +173,13 @@ namespace DRABERIO.Deadless.Tests
             Assert.True(DRABERIODeadlessApi.TryGetStrength(loner, out DRABERIODeadlessInterceptStrength strength));
             Assert.Equal(Standard, strength);
 
+            Pawn reloaded = NewPawn();
+            Find.TickManager.DoTicks(1000);
+            Assert.False(DRABERIODeadlessApi.IsProtected(reloaded));
+            Current.Game = new Game();
+            reloaded.story.traits.allTraits.Add(new Trait { def = tough });
+            Assert.True(DRABERIODeadlessApi.IsProtected(reloaded));
+
             Pawn colonist = NewPawn();
             colonist.Faction = Faction.OfPlayer;
             colonist.story.traits.allTraits.Add(new Trait { def = tough });
@@ -267,7 +274,7 @@ namespace DRABERIO.Deadless.Tests
             Assert.True(restored.Spawned);
             Assert.Empty(restored.health.hediffSet.hediffs);
 
-            AddProfile(new DRABERIODeadlessProfileDef { defName = "Test_StayDead", resurrectIfDead = false, correctHealthState = false });
+            AddProfile(new DRABERIODeadlessProfileDef { defName = "Test_StayDead", resurrectIfDead = false });
             Pawn buried = NewPawn();
             buried.Kill(null);
             DRABERIODeadlessApi.RegisterPawn(buried, "test", "Test_StayDead", Strong);
