@@ -5,10 +5,7 @@
  * vital-floor and hediff-removal settings when it stabilizes a pawn. ConfigErrors reports negative
  * numeric settings at def load.
  */
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using Verse;
 
 namespace DRABERIO.Deadless
