@@ -114,17 +114,17 @@ namespace DRABERIO.Deadless
             }
 
             if (Config.enableDefExtensions
-                && TryResolveExtensionPlan(pawn, out DRABERIODeadlessProtectionPlan carrierPlan)
-                && (!found || carrierPlan.Strength > plan.Strength))
+                && TryResolveExtensionPlan(pawn, out DRABERIODeadlessProtectionPlan extensionPlan)
+                && (!found || extensionPlan.Strength > plan.Strength))
             {
-                plan = carrierPlan;
+                plan = extensionPlan;
                 found = true;
             }
 
-            if (TryResolveCarrierPlan(pawn, out DRABERIODeadlessProtectionPlan authoredPlan)
-                && (!found || authoredPlan.Strength > plan.Strength))
+            if (TryResolveCarrierPlan(pawn, out DRABERIODeadlessProtectionPlan carrierPlan)
+                && (!found || carrierPlan.Strength > plan.Strength))
             {
-                plan = authoredPlan;
+                plan = carrierPlan;
                 found = true;
             }
 
@@ -188,8 +188,8 @@ namespace DRABERIO.Deadless
             if (strengthOverride >= 0)
             {
                 return (DRABERIODeadlessInterceptStrength)Math.Max(
-                    0,
-                    Math.Min(4, strengthOverride));
+                    (int)DRABERIODeadlessInterceptStrength.Off,
+                    Math.Min((int)DRABERIODeadlessInterceptStrength.Absolute, strengthOverride));
             }
 
             return profile?.interceptStrength ?? Config.fallbackStrength;
