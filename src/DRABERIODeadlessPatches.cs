@@ -21,11 +21,11 @@ namespace DRABERIO.Deadless
     internal static class DRABERIODeadlessPatchBootstrap
     {
         private const string HarmonyOwner = "draberio.deadless.framework";
-        private static readonly HarmonyLib.Harmony Harmony;
+        private static readonly Harmony Harmony;
 
         static DRABERIODeadlessPatchBootstrap()
         {
-            Harmony = new HarmonyLib.Harmony(HarmonyOwner);
+            Harmony = new Harmony(HarmonyOwner);
             // All patches share one try block. An exception stops the remaining patches, while the
             // ones already applied stay in place. A game method that can't be found is skipped by
             // Patch without an error.
@@ -62,19 +62,19 @@ namespace DRABERIO.Deadless
                 return;
             }
 
-            HarmonyLib.HarmonyMethod prefixMethod = null;
-            HarmonyLib.HarmonyMethod postfixMethod = null;
+            HarmonyMethod prefixMethod = null;
+            HarmonyMethod postfixMethod = null;
 
             if (!string.IsNullOrEmpty(prefix))
             {
                 MethodInfo prefixInfo = AccessTools.Method(typeof(DRABERIODeadlessPatches), prefix);
-                prefixMethod = prefixInfo == null ? null : new HarmonyLib.HarmonyMethod(prefixInfo) { priority = prefixPriority };
+                prefixMethod = prefixInfo == null ? null : new HarmonyMethod(prefixInfo) { priority = prefixPriority };
             }
 
             if (!string.IsNullOrEmpty(postfix))
             {
                 MethodInfo postfixInfo = AccessTools.Method(typeof(DRABERIODeadlessPatches), postfix);
-                postfixMethod = postfixInfo == null ? null : new HarmonyLib.HarmonyMethod(postfixInfo) { priority = postfixPriority };
+                postfixMethod = postfixInfo == null ? null : new HarmonyMethod(postfixInfo) { priority = postfixPriority };
             }
 
             Harmony.Patch(original, prefixMethod, postfixMethod);
