@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using Verse;
 
 namespace DRABERIO.Deadless
 {
@@ -56,7 +57,7 @@ namespace DRABERIO.Deadless
                 {
                     // current was not reassigned when Evaluate threw, so the next interceptor sees
                     // the decision from before the failure.
-                    global::Verse.Log.Warning(
+                    Log.Warning(
                         "[DRABERIO-deadless] interceptor failed: " + ex.Message);
                 }
             }
