@@ -18,13 +18,13 @@ namespace DRABERIO.Deadless
         {
             if (pawn == null)
             {
-                return DeadScope.Empty;
+                return WindowScope.Empty;
             }
 
             int key = pawn.thingIDNumber;
             DepthByPawn.TryGetValue(key, out int depth);
             DepthByPawn[key] = depth + 1;
-            return new DeadScope(key);
+            return new WindowScope(key);
         }
 
         public static bool IsActive(Pawn pawn)
@@ -53,14 +53,14 @@ namespace DRABERIO.Deadless
             }
         }
 
-        private sealed class DeadScope : IDisposable
+        private sealed class WindowScope : IDisposable
         {
             public static readonly IDisposable Empty = new EmptyScope();
 
             private readonly int key;
             private bool disposed;
 
-            public DeadScope(int key)
+            public WindowScope(int key)
             {
                 this.key = key;
             }
