@@ -2,8 +2,8 @@
  * Brings an intercepted pawn back to a living state. Stabilize is the single entry point and runs
  * under a per-thread reentrancy flag. It resurrects a dead pawn when allowed, removes configured
  * hediffs, heals injuries by the profile's rules, then rewrites a living pawn's private health
- * state to Mobile or Down. The dispatcher reads the flag, so game calls triggered by the recovery itself are not
- * intercepted again.
+ * state to Mobile or Down. The dispatcher reads the flag, so game calls triggered by the recovery
+ * itself are not intercepted again.
  */
 using System;
 using System.Collections.Generic;
