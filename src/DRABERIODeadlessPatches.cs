@@ -33,16 +33,16 @@ namespace DRABERIO.Deadless
             {
                 // Postfixes use priority 0, so they run after other postfixes and see the final
                 // result. Prefixes use 800, so Harmony runs them ahead of lower-priority prefixes.
-                Patch(AccessTools.Method(typeof(Pawn_HealthTracker), "ShouldBeDead"), postfix: nameof(DRABERIODeadlessPatches.ShouldBeDead_Postfix), postfixPriority: 0);
-                Patch(AccessTools.Method(typeof(Pawn_HealthTracker), "SetDead"), prefix: nameof(DRABERIODeadlessPatches.SetDead_Prefix), prefixPriority: 800);
-                Patch(AccessTools.Method(typeof(Pawn_HealthTracker), nameof(Pawn_HealthTracker.CheckForStateChange), new Type[] { typeof(DamageInfo?), typeof(Hediff) }), postfix: nameof(DRABERIODeadlessPatches.CheckForStateChange_Postfix), postfixPriority: 0);
-                Patch(AccessTools.Method(typeof(Pawn_HealthTracker), nameof(Pawn_HealthTracker.Notify_PawnCorpseDestroyed)), postfix: nameof(DRABERIODeadlessPatches.NotifyPawnCorpseDestroyed_Postfix), postfixPriority: 0);
-                Patch(AccessTools.Method(typeof(Pawn), "Kill", new Type[] { typeof(DamageInfo?), typeof(Hediff) }), prefix: nameof(DRABERIODeadlessPatches.PawnKill_Prefix), prefixPriority: 800);
-                Patch(AccessTools.Method(typeof(Pawn), nameof(Pawn.Destroy), new Type[] { typeof(DestroyMode) }), prefix: nameof(DRABERIODeadlessPatches.PawnDestroy_Prefix), prefixPriority: 800);
-                Patch(AccessTools.Method(typeof(Thing), nameof(Thing.Destroy), new Type[] { typeof(DestroyMode) }), prefix: nameof(DRABERIODeadlessPatches.ThingDestroy_Prefix), prefixPriority: 800);
-                Patch(AccessTools.Method(typeof(Thing), nameof(Thing.Discard), new Type[] { typeof(bool) }), prefix: nameof(DRABERIODeadlessPatches.ThingDiscard_Prefix), prefixPriority: 800);
-                Patch(AccessTools.Method(typeof(Pawn), nameof(Pawn.DeSpawn), new Type[] { typeof(DestroyMode) }), prefix: nameof(DRABERIODeadlessPatches.PawnDeSpawn_Prefix), prefixPriority: 800);
-                Patch(AccessTools.Method(typeof(Corpse), nameof(Corpse.PostCorpseDestroy), new Type[] { typeof(Pawn), typeof(bool) }), prefix: nameof(DRABERIODeadlessPatches.CorpsePostCorpseDestroy_Prefix), prefixPriority: 800);
+                Patch(AccessTools.Method(typeof(Pawn_HealthTracker), "ShouldBeDead"), postfix: nameof(DRABERIODeadlessPatches.ShouldBeDead_Postfix), postfixPriority: Priority.Last);
+                Patch(AccessTools.Method(typeof(Pawn_HealthTracker), "SetDead"), prefix: nameof(DRABERIODeadlessPatches.SetDead_Prefix), prefixPriority: Priority.First);
+                Patch(AccessTools.Method(typeof(Pawn_HealthTracker), nameof(Pawn_HealthTracker.CheckForStateChange), new Type[] { typeof(DamageInfo?), typeof(Hediff) }), postfix: nameof(DRABERIODeadlessPatches.CheckForStateChange_Postfix), postfixPriority: Priority.Last);
+                Patch(AccessTools.Method(typeof(Pawn_HealthTracker), nameof(Pawn_HealthTracker.Notify_PawnCorpseDestroyed)), postfix: nameof(DRABERIODeadlessPatches.NotifyPawnCorpseDestroyed_Postfix), postfixPriority: Priority.Last);
+                Patch(AccessTools.Method(typeof(Pawn), "Kill", new Type[] { typeof(DamageInfo?), typeof(Hediff) }), prefix: nameof(DRABERIODeadlessPatches.PawnKill_Prefix), prefixPriority: Priority.First);
+                Patch(AccessTools.Method(typeof(Pawn), nameof(Pawn.Destroy), new Type[] { typeof(DestroyMode) }), prefix: nameof(DRABERIODeadlessPatches.PawnDestroy_Prefix), prefixPriority: Priority.First);
+                Patch(AccessTools.Method(typeof(Thing), nameof(Thing.Destroy), new Type[] { typeof(DestroyMode) }), prefix: nameof(DRABERIODeadlessPatches.ThingDestroy_Prefix), prefixPriority: Priority.First);
+                Patch(AccessTools.Method(typeof(Thing), nameof(Thing.Discard), new Type[] { typeof(bool) }), prefix: nameof(DRABERIODeadlessPatches.ThingDiscard_Prefix), prefixPriority: Priority.First);
+                Patch(AccessTools.Method(typeof(Pawn), nameof(Pawn.DeSpawn), new Type[] { typeof(DestroyMode) }), prefix: nameof(DRABERIODeadlessPatches.PawnDeSpawn_Prefix), prefixPriority: Priority.First);
+                Patch(AccessTools.Method(typeof(Corpse), nameof(Corpse.PostCorpseDestroy), new Type[] { typeof(Pawn), typeof(bool) }), prefix: nameof(DRABERIODeadlessPatches.CorpsePostCorpseDestroy_Prefix), prefixPriority: Priority.First);
             }
             catch (Exception ex)
             {
@@ -55,7 +55,7 @@ namespace DRABERIO.Deadless
         /// returns early, so that entry point is simply never hooked. A handler that can't be found
         /// is left out of the patch.
         /// </summary>
-        private static void Patch(MethodBase original, string prefix = null, string postfix = null, int prefixPriority = 400, int postfixPriority = 400)
+        private static void Patch(MethodBase original, string prefix = null, string postfix = null, int prefixPriority = Priority.Normal, int postfixPriority = Priority.Normal)
         {
             if (original is null)
             {
