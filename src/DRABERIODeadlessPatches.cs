@@ -31,8 +31,9 @@ namespace DRABERIO.Deadless
             // Patch without an error.
             try
             {
-                // Postfixes use priority 0, so they run after other postfixes and see the final
-                // result. Prefixes use 800, so Harmony runs them ahead of lower-priority prefixes.
+                // Postfixes use Priority.Last, so they run after other postfixes and see the final
+                // result. Prefixes use Priority.First, so Harmony runs them ahead of lower-priority
+                // prefixes.
                 Patch(AccessTools.Method(typeof(Pawn_HealthTracker), "ShouldBeDead"), postfix: nameof(DRABERIODeadlessPatches.ShouldBeDead_Postfix), postfixPriority: Priority.Last);
                 Patch(AccessTools.Method(typeof(Pawn_HealthTracker), "SetDead"), prefix: nameof(DRABERIODeadlessPatches.SetDead_Prefix), prefixPriority: Priority.First);
                 Patch(AccessTools.Method(typeof(Pawn_HealthTracker), nameof(Pawn_HealthTracker.CheckForStateChange), new Type[] { typeof(DamageInfo?), typeof(Hediff) }), postfix: nameof(DRABERIODeadlessPatches.CheckForStateChange_Postfix), postfixPriority: Priority.Last);
